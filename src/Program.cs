@@ -16,6 +16,12 @@ namespace Renrelix.OKC.Bridge
         {
             Console.Title = "Renrelix OKC Bridge";
 
+            if (args.Length > 0 && args[0] == "test")
+            {
+                Application.Run(new Test());
+                return;
+            }
+
             TokenBridgeService.BildirimSisteminiHazirla();
             TokenBridgeService.EnsureInitialized(null);
 

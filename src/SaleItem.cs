@@ -4,8 +4,9 @@ namespace Renrelix.OKC.Bridge
     {
         public string barkod { get; set; }
         public string urunAdi { get; set; }
-        public double satisFiyat { get; set; }
-        public double miktar { get; set; }
-        public double toplam { get; set; }
+        public decimal satisFiyat { get; set; }
+        public decimal miktar { get; set; }
+        public decimal toplam { get; set; }
+        public decimal kdvOrani { get; set; }
     }
 }

@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Windows.Forms;
 using Newtonsoft.Json;
+using Renrelix.OKC.Bridge.Models;
 using Renrelix.OKC.Bridge.Server;
 using Renrelix.OKC.Bridge.Services;
 
@@ -22,8 +23,9 @@ namespace Renrelix.OKC.Bridge
         {
             try
             {
-                string clientId = "YOUR_CLIENT_ID";
-                string clientSecret = "YOUR_CLIENT_SECRET";
+                BridgeSettings settings = BridgeSettingsManager.Load();
+                string clientId = settings.ClientId;
+                string clientSecret = settings.ClientSecret;
 
                 string auth = Convert.ToBase64String(
                     Encoding.UTF8.GetBytes(clientId + ":" + clientSecret));
@@ -34,7 +36,7 @@ namespace Renrelix.OKC.Bridge
                         new AuthenticationHeaderValue("Basic", auth);
 
                     var response = await client.PostAsync(
-                        "https://test-api.devtokeninc.com/app-store/external/v1/auth/token",
+                        settings.TokenUrl,
                         null);
 
                     string json = await response.Content.ReadAsStringAsync();
@@ -54,7 +56,7 @@ namespace Renrelix.OKC.Bridge
                     var webhookContent = new StringContent(webhookJson, Encoding.UTF8, "application/json");
 
                     var webhookResponse = await client.PostAsync(
-                        "https://test-api.devtokeninc.com/dtokc/integration/v1/client-settings",
+                        settings.BaseUrl.TrimEnd('/') + "/v1/client-settings",
                         webhookContent);
 
                     string webhookResult = await webhookResponse.Content.ReadAsStringAsync();
@@ -80,6 +82,7 @@ namespace Renrelix.OKC.Bridge
                 }
 
                 string accessToken = _accessToken;
+                BridgeSettings settings = BridgeSettingsManager.Load();
 
                 using (HttpClient client = new HttpClient())
                 {
@@ -88,7 +91,7 @@ namespace Renrelix.OKC.Bridge
 
                     client.DefaultRequestHeaders.Add(
                         "terminal-id",
-                        "YOUR_TERMINAL_ID");
+                        settings.TerminalId);
 
                     client.DefaultRequestHeaders.Add(
                         "x-application-resource",
@@ -122,7 +125,7 @@ namespace Renrelix.OKC.Bridge
                         "application/json");
 
                     var response = await client.PostAsync(
-                        "https://test-api.devtokeninc.com/dtokc/integration/v1/instant-basket",
+                        settings.BaseUrl.TrimEnd('/') + "/v1/instant-basket",
                         content);
 
                     string result = await response.Content.ReadAsStringAsync();

@@ -649,8 +649,8 @@ namespace Renrelix.OKC.Bridge.Server
                                     : -1;
 
                             string finalDescription =
-                                finalObj != null && finalObj.description != null
-                                    ? finalObj.description.ToString()
+                                finalObj != null && finalObj.message != null
+                                    ? finalObj.message.ToString()
                                     : "";
 
                             WriteJson(context, finalStatus == 0 ? 200 : 500, JsonConvert.SerializeObject(new

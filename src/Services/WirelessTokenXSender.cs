@@ -714,7 +714,7 @@ $@"
         private string WaitTokenXResult(string basketID, int maxSecond)
         {
             string statusUrl =
-                "https://renrelix.example/tokenx_status.php?basketID=" +
+                BridgeSettingsManager.Load().StatusUrl + "?basketID=" +
                 Uri.EscapeDataString(basketID);
 
             using (HttpClient client = new HttpClient())

@@ -1,0 +1,8 @@
+namespace Renrelix.OKC.Bridge.Models
+{
+    internal enum OkcConnectionMode
+    {
+        Wired,
+        Wireless
+    }
+}
