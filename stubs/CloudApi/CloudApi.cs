@@ -164,7 +164,7 @@ namespace CloudApiStub
                 receipts[basketID] = new JObject
                 {
                     ["status"] = 0,
-                    ["message"] = "receipt printed",
+                    ["message"] = (basket.Value<bool?>("isVoid") == true ? "return " : "") + "receipt printed",
                     ["receiptNo"] = receiptNo,
                     ["zNo"] = 1,
                     ["paymentCount"] = payments.Count,
