@@ -25,27 +25,42 @@ namespace Renrelix.OKC.Bridge.Tests
         private static string url;
         private static string cloudUrl;
 
+        public const string TwoItems =
+            "\"urunler\":[" +
+            "{\"barkod\":\"8690000000011\",\"urunAdi\":\"Çay\",\"satisFiyat\":40,\"miktar\":1,\"toplam\":40,\"kdvOrani\":10}," +
+            "{\"barkod\":\"8690000000028\",\"urunAdi\":\"Şeker\",\"satisFiyat\":30,\"miktar\":2,\"toplam\":60,\"kdvOrani\":20}]";
+
         public static string Folder => AppDomain.CurrentDomain.BaseDirectory;
+
+        public static string NewRef()
+        {
+            return Guid.NewGuid().ToString();
+        }
 
         public static string Url
         {
             get
             {
-                lock (startLock)
-                {
-                    if (url == null)
-                    {
-                        cloudUrl = "http://127.0.0.1:" + FreePort() + "/";
-                        new CloudApi().Start(cloudUrl);
-                        BridgeSettingsManager.Save(Settings());
+                Start();
+                return url;
+            }
+        }
 
-                        TokenBridgeService.EnsureInitialized(null);
+        public static void Start()
+        {
+            lock (startLock)
+            {
+                if (url != null)
+                    return;
 
-                        url = "http://127.0.0.1:" + FreePort() + "/";
-                        new OkcHttpServer(url).Start();
-                    }
-                    return url;
-                }
+                cloudUrl = "http://127.0.0.1:" + FreePort() + "/";
+                new CloudApi().Start(cloudUrl);
+                BridgeSettingsManager.Save(Settings());
+
+                TokenBridgeService.EnsureInitialized(null);
+
+                url = "http://127.0.0.1:" + FreePort() + "/";
+                new OkcHttpServer(url).Start();
             }
         }
 
@@ -70,7 +85,7 @@ namespace Renrelix.OKC.Bridge.Tests
         /// </summary>
         public static void Device(int? deviceIndex, bool onSaleScreen = true)
         {
-            string dummy = Url;
+            Start();
             string path = Path.Combine(Folder, "okc-device.json");
 
             if (deviceIndex == null)

@@ -59,7 +59,7 @@ namespace Renrelix.OKC.Bridge.Tests
         public void Saved_settings_are_written_with_defaults_when_the_file_is_missing()
         {
             string path = Path.Combine(Bridge.Folder, "bridge-settings.json");
-            string dummy = Bridge.Url;
+            Bridge.Start();
             File.Delete(path);
 
             try

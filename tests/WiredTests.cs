@@ -10,11 +10,6 @@ namespace Renrelix.OKC.Bridge.Tests
 {
     public class WiredTests
     {
-        private const string TwoItems =
-            "\"urunler\":[" +
-            "{\"barkod\":\"8690000000011\",\"urunAdi\":\"Çay\",\"satisFiyat\":40,\"miktar\":1,\"toplam\":40,\"kdvOrani\":10}," +
-            "{\"barkod\":\"8690000000028\",\"urunAdi\":\"Şeker\",\"satisFiyat\":30,\"miktar\":2,\"toplam\":60,\"kdvOrani\":20}]";
-
         public WiredTests()
         {
             OkcBridgeSettings.ConnectionMode = OkcConnectionMode.Wired;
@@ -24,10 +19,10 @@ namespace Renrelix.OKC.Bridge.Tests
         public void X30TR_sale_is_sent_and_its_receipt_arrives_by_callback()
         {
             Bridge.Device(0);
-            string refNo = NewRef();
+            string refNo = Bridge.NewRef();
 
             JObject sent = Bridge.Post("api/satis",
-                "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":30,\"kartTutar\":70," + TwoItems + "}", 200);
+                "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":30,\"kartTutar\":70," + Bridge.TwoItems + "}", 200);
 
             Assert.Equal("SALE_SENT", (string)sent["message"]);
             Assert.Equal(refNo, (string)sent["basketID"]);
@@ -54,10 +49,10 @@ namespace Renrelix.OKC.Bridge.Tests
         public void _300TR_sale_sends_its_card_and_cash_as_payments_after_the_basket()
         {
             Bridge.Device(1);
-            string refNo = NewRef();
+            string refNo = Bridge.NewRef();
 
             JObject sent = Bridge.Post("api/satis",
-                "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":30,\"kartTutar\":70," + TwoItems + "}", 200);
+                "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":30,\"kartTutar\":70," + Bridge.TwoItems + "}", 200);
 
             Assert.Equal("SALE_SENT", (string)sent["message"]);
             JObject receipt = JObject.Parse((string)Bridge.FinalResult(refNo)["rawJson"]);
@@ -69,10 +64,10 @@ namespace Renrelix.OKC.Bridge.Tests
         public void _300TR_refused_payment_cancels_the_open_receipt()
         {
             Bridge.Device(1);
-            string refNo = NewRef();
+            string refNo = Bridge.NewRef();
 
             JObject failed = Bridge.Post("api/satis",
-                "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"kartTutar\":150," + TwoItems + "}", 200);
+                "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"kartTutar\":150," + Bridge.TwoItems + "}", 200);
 
             Assert.Equal("payment_failed", (string)failed["message"]);
             Assert.Equal(1, (int)failed["cancelResult"]);
@@ -101,7 +96,7 @@ namespace Renrelix.OKC.Bridge.Tests
         public void Wired_customer_collection_waits_for_the_register_and_needs_it_connected()
         {
             Bridge.Device(0);
-            string basketID = NewRef();
+            string basketID = Bridge.NewRef();
 
             JObject done = Bridge.Post("api/caritahsilat",
                 "{\"basketID\":\"" + basketID + "\",\"customerInfo\":{\"name\":\"Ali\",\"taxID\":\"11111111111\"}," +
@@ -112,7 +107,7 @@ namespace Renrelix.OKC.Bridge.Tests
             Assert.Equal(0, (int)done["okc_status"]);
 
             Bridge.Device(null);
-            JObject refused = Bridge.Post("api/caritahsilat", "{\"basketID\":\"" + NewRef() + "\"}", 500);
+            JObject refused = Bridge.Post("api/caritahsilat", "{\"basketID\":\"" + Bridge.NewRef() + "\"}", 500);
             Assert.Equal("Kablolu cihaz bağlı değil", (string)refused["message"]);
         }
 
@@ -120,14 +115,14 @@ namespace Renrelix.OKC.Bridge.Tests
         public void Sale_waits_while_the_register_is_off_its_sale_screen_and_is_sent_again_on_its_return()
         {
             Bridge.Device(0, onSaleScreen: false);
-            string refNo = NewRef();
-            string sale = "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":100," + TwoItems + "}";
+            string refNo = Bridge.NewRef();
+            string sale = "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":100," + Bridge.TwoItems + "}";
 
             Bridge.Post("api/satis", sale, 200);
             Bridge.Until(() => (int)Bridge.Get("api/satisdurum?ref=" + refNo)["status"] == 9);
             Assert.False((bool)Bridge.Get("api/satisdurum?ref=" + refNo)["completed"]);
 
-            JObject second = Bridge.Post("api/satis", sale.Replace(refNo, NewRef()), 500);
+            JObject second = Bridge.Post("api/satis", sale.Replace(refNo, Bridge.NewRef()), 500);
             Assert.Contains("zaten atanmış bir sepet", (string)second["error"]);
 
             Bridge.Device(0, onSaleScreen: true);
@@ -138,7 +133,7 @@ namespace Renrelix.OKC.Bridge.Tests
         public void Factory_gives_the_wired_sender_which_sends_the_mapped_basket()
         {
             Bridge.Device(0);
-            string refNo = NewRef();
+            string refNo = Bridge.NewRef();
 
             IOkcSaleSender sender = OkcSaleSenderFactory.Create();
             OkcSendResult sent = sender.SendSale(new SaleRequest
@@ -213,11 +208,6 @@ namespace Renrelix.OKC.Bridge.Tests
                 customerInfo = new CustomerInfo { telephone = "123" }
             }).customerInfo;
             Assert.Equal("+905300000000", unusable.telephone);
-        }
-
-        private static string NewRef()
-        {
-            return Guid.NewGuid().ToString();
         }
     }
 }

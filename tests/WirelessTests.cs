@@ -10,11 +10,6 @@ namespace Renrelix.OKC.Bridge.Tests
 {
     public class WirelessTests
     {
-        private const string TwoItems =
-            "\"urunler\":[" +
-            "{\"urunAdi\":\"Çay\",\"satisFiyat\":40,\"miktar\":1,\"toplam\":40,\"kdvOrani\":10}," +
-            "{\"urunAdi\":\"Şeker\",\"satisFiyat\":30,\"miktar\":2,\"toplam\":60,\"kdvOrani\":20}]";
-
         public WirelessTests()
         {
             Bridge.Device(null);
@@ -24,7 +19,7 @@ namespace Renrelix.OKC.Bridge.Tests
         [Fact]
         public void Wireless_sale_goes_to_the_cloud_and_its_final_result_is_stored_under_the_ref()
         {
-            string refNo = NewRef();
+            string refNo = Bridge.NewRef();
 
             JObject sent = Bridge.Post("api/satis", Sale(refNo, "\"nakitTutar\":50,\"kartTutar\":80"), 200);
 
@@ -40,8 +35,8 @@ namespace Renrelix.OKC.Bridge.Tests
         [Fact]
         public void Wireless_sale_is_refused_when_paid_short_for_an_unknown_VAT_or_without_a_client_id()
         {
-            Assert.Contains("Ödeme tutarı eksik", Refusal(Sale(NewRef(), "\"nakitTutar\":50")));
-            Assert.Contains("Para üstü nakit ödemeden büyük olamaz", Refusal(Sale(NewRef(), "\"nakitTutar\":10,\"kartTutar\":120")));
+            Assert.Contains("Ödeme tutarı eksik", Refusal(Sale(Bridge.NewRef(), "\"nakitTutar\":50")));
+            Assert.Contains("Para üstü nakit ödemeden büyük olamaz", Refusal(Sale(Bridge.NewRef(), "\"nakitTutar\":10,\"kartTutar\":120")));
 
             string eightPercent = "{\"toplam\":10,\"nakitTutar\":10,\"urunler\":[{\"urunAdi\":\"X\",\"satisFiyat\":10,\"miktar\":1,\"toplam\":10,\"kdvOrani\":8}]," +
                                   "\"bridgeSettings\":" + JsonConvert.SerializeObject(Bridge.Settings()) + "}";
@@ -49,16 +44,16 @@ namespace Renrelix.OKC.Bridge.Tests
 
             BridgeSettings noClient = Bridge.Settings();
             noClient.ClientId = "";
-            Assert.Equal("ClientId boş olamaz.", Refusal("{\"toplam\":100,\"nakitTutar\":100," + TwoItems +
+            Assert.Equal("ClientId boş olamaz.", Refusal("{\"toplam\":100,\"nakitTutar\":100," + Bridge.TwoItems +
                                                          ",\"bridgeSettings\":" + JsonConvert.SerializeObject(noClient) + "}"));
         }
 
         [Fact]
         public void Sale_without_bridge_settings_uses_the_saved_ones()
         {
-            string refNo = NewRef();
+            string refNo = Bridge.NewRef();
 
-            Bridge.Post("api/satis", "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":100," + TwoItems + "}", 200);
+            Bridge.Post("api/satis", "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":100," + Bridge.TwoItems + "}", 200);
 
             Assert.True((bool)Bridge.FinalResult(refNo)["success"]);
         }
@@ -66,7 +61,7 @@ namespace Renrelix.OKC.Bridge.Tests
         [Fact]
         public void Tip_rides_on_the_card_line_and_is_refused_without_a_card_amount()
         {
-            string refNo = NewRef();
+            string refNo = Bridge.NewRef();
 
             Bridge.Post("api/satis", Sale(refNo, "\"kartTutar\":100,\"bahsisTutari\":15"), 200);
 
@@ -74,19 +69,19 @@ namespace Renrelix.OKC.Bridge.Tests
             Assert.Equal(3, (int)card["type"]);
             Assert.Equal(1500, (int)card["tipAmount"]);
 
-            Assert.Contains("Bahşiş yalnızca kredi kartı", Refusal(Sale(NewRef(), "\"nakitTutar\":100,\"bahsisTutari\":15")));
+            Assert.Contains("Bahşiş yalnızca kredi kartı", Refusal(Sale(Bridge.NewRef(), "\"nakitTutar\":100,\"bahsisTutari\":15")));
         }
 
         [Fact]
         public void Single_payment_line_takes_its_type_from_odemeTuru_and_IADE_sends_a_return_receipt()
         {
-            string treat = NewRef();
+            string treat = Bridge.NewRef();
             Bridge.Post("api/satis", "{\"odemeRefNo\":\"" + treat + "\",\"odemeTuru\":\"Ikram\",\"toplam\":0," +
                                      "\"urunler\":[{\"urunAdi\":\"Çay\",\"satisFiyat\":0,\"miktar\":1,\"toplam\":0,\"kdvOrani\":10}]," +
                                      "\"bridgeSettings\":" + JsonConvert.SerializeObject(Bridge.Settings()) + "}", 200);
             Assert.Equal(9, (int)Receipt(treat)["paymentItems"].Single()["type"]);
 
-            string refund = NewRef();
+            string refund = Bridge.NewRef();
             Bridge.Post("api/satis", Sale(refund, "\"odemeTuru\":\"IADE\",\"nakitTutar\":100"), 200);
             Assert.Equal("return receipt printed", (string)Bridge.FinalResult(refund)["message"]);
         }
@@ -125,7 +120,7 @@ namespace Renrelix.OKC.Bridge.Tests
 
         private static string Sale(string refNo, string payments)
         {
-            return "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100," + payments + "," + TwoItems +
+            return "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100," + payments + "," + Bridge.TwoItems +
                    ",\"bridgeSettings\":" + JsonConvert.SerializeObject(Bridge.Settings()) + "}";
         }
 
@@ -144,11 +139,6 @@ namespace Renrelix.OKC.Bridge.Tests
             JObject result = Bridge.FinalResult(refNo);
             Assert.True((bool)result["success"]);
             return (JObject)JObject.Parse((string)result["rawJson"])["data"]["data"]["data"]["data"];
-        }
-
-        private static string NewRef()
-        {
-            return Guid.NewGuid().ToString();
         }
     }
 }
