@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using CloudApiStub;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Renrelix.OKC.Bridge.Models;
 using Renrelix.OKC.Bridge.Server;
@@ -31,6 +32,16 @@ namespace Renrelix.OKC.Bridge.Tests
             "{\"barkod\":\"8690000000028\",\"urunAdi\":\"Şeker\",\"satisFiyat\":30,\"miktar\":2,\"toplam\":60,\"kdvOrani\":20}]";
 
         public static string Folder => AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>
+        /// A sale of the two sample items for 100 with the given payment fields, and the bridge
+        /// settings when some are given.
+        /// </summary>
+        public static string Sale(string refNo, string payments, BridgeSettings settings = null)
+        {
+            return "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100," + payments + "," + TwoItems +
+                   (settings == null ? "" : ",\"bridgeSettings\":" + JsonConvert.SerializeObject(settings)) + "}";
+        }
 
         public static string NewRef()
         {

@@ -22,7 +22,7 @@ namespace Renrelix.OKC.Bridge.Tests
             string refNo = Bridge.NewRef();
 
             JObject sent = Bridge.Post("api/satis",
-                "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":30,\"kartTutar\":70," + Bridge.TwoItems + "}", 200);
+                Bridge.Sale(refNo, "\"nakitTutar\":30,\"kartTutar\":70"), 200);
 
             Assert.Equal("SALE_SENT", (string)sent["message"]);
             Assert.Equal(refNo, (string)sent["basketID"]);
@@ -52,7 +52,7 @@ namespace Renrelix.OKC.Bridge.Tests
             string refNo = Bridge.NewRef();
 
             JObject sent = Bridge.Post("api/satis",
-                "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":30,\"kartTutar\":70," + Bridge.TwoItems + "}", 200);
+                Bridge.Sale(refNo, "\"nakitTutar\":30,\"kartTutar\":70"), 200);
 
             Assert.Equal("SALE_SENT", (string)sent["message"]);
             JObject receipt = JObject.Parse((string)Bridge.FinalResult(refNo)["rawJson"]);
@@ -67,7 +67,7 @@ namespace Renrelix.OKC.Bridge.Tests
             string refNo = Bridge.NewRef();
 
             JObject failed = Bridge.Post("api/satis",
-                "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"kartTutar\":150," + Bridge.TwoItems + "}", 200);
+                Bridge.Sale(refNo, "\"kartTutar\":150"), 200);
 
             Assert.Equal("payment_failed", (string)failed["message"]);
             Assert.Equal(1, (int)failed["cancelResult"]);
@@ -116,7 +116,7 @@ namespace Renrelix.OKC.Bridge.Tests
         {
             Bridge.Device(0, onSaleScreen: false);
             string refNo = Bridge.NewRef();
-            string sale = "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":100," + Bridge.TwoItems + "}";
+            string sale = Bridge.Sale(refNo, "\"nakitTutar\":100");
 
             Bridge.Post("api/satis", sale, 200);
             Bridge.Until(() => (int)Bridge.Get("api/satisdurum?ref=" + refNo)["status"] == 9);

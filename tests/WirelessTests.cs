@@ -44,8 +44,7 @@ namespace Renrelix.OKC.Bridge.Tests
 
             BridgeSettings noClient = Bridge.Settings();
             noClient.ClientId = "";
-            Assert.Equal("ClientId boş olamaz.", Refusal("{\"toplam\":100,\"nakitTutar\":100," + Bridge.TwoItems +
-                                                         ",\"bridgeSettings\":" + JsonConvert.SerializeObject(noClient) + "}"));
+            Assert.Equal("ClientId boş olamaz.", Refusal(Bridge.Sale(Bridge.NewRef(), "\"nakitTutar\":100", noClient)));
         }
 
         [Fact]
@@ -53,7 +52,7 @@ namespace Renrelix.OKC.Bridge.Tests
         {
             string refNo = Bridge.NewRef();
 
-            Bridge.Post("api/satis", "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100,\"nakitTutar\":100," + Bridge.TwoItems + "}", 200);
+            Bridge.Post("api/satis", Bridge.Sale(refNo, "\"nakitTutar\":100"), 200);
 
             Assert.True((bool)Bridge.FinalResult(refNo)["success"]);
         }
@@ -120,8 +119,7 @@ namespace Renrelix.OKC.Bridge.Tests
 
         private static string Sale(string refNo, string payments)
         {
-            return "{\"odemeRefNo\":\"" + refNo + "\",\"toplam\":100," + payments + "," + Bridge.TwoItems +
-                   ",\"bridgeSettings\":" + JsonConvert.SerializeObject(Bridge.Settings()) + "}";
+            return Bridge.Sale(refNo, payments, Bridge.Settings());
         }
 
         private static string Refusal(string sale)
