@@ -94,7 +94,7 @@ namespace Renrelix.OKC.Bridge.Tests
         /// Writes the device stand-in's file from the shipped sample (no file for a null index) and
         /// waits until the bridge has taken the register's new state.
         /// </summary>
-        public static void Device(int? deviceIndex, bool onSaleScreen = true)
+        public static void Device(int? deviceIndex, bool onSaleScreen = true, int paySeconds = 0)
         {
             Start();
             string path = Path.Combine(Folder, "okc-device.json");
@@ -109,6 +109,7 @@ namespace Renrelix.OKC.Bridge.Tests
             JObject device = JObject.Parse(File.ReadAllText(Path.Combine(Folder, "okc-device.sample.json")));
             device["deviceIndex"] = deviceIndex;
             device["onSaleScreen"] = onSaleScreen;
+            device["paySeconds"] = paySeconds;
             File.WriteAllText(path, device.ToString());
 
             Until(() => TokenBridgeService.IsConnected &&

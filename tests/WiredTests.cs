@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Renrelix.OKC.Bridge.Models;
 using Renrelix.OKC.Bridge.Services;
@@ -67,9 +69,10 @@ namespace Renrelix.OKC.Bridge.Tests
             string refNo = Bridge.NewRef();
 
             JObject failed = Bridge.Post("api/satis",
-                Bridge.Sale(refNo, "\"kartTutar\":150"), 200);
+                Bridge.Sale(refNo, "\"kartTutar\":150"), 500);
 
             Assert.Equal("payment_failed", (string)failed["message"]);
+            Assert.False((bool)failed["success"]);
             Assert.Equal(1, (int)failed["cancelResult"]);
             Assert.NotEqual(0, (int)failed["status"]);
             Assert.False((bool)Bridge.FinalResult(refNo)["success"]);
@@ -95,16 +98,25 @@ namespace Renrelix.OKC.Bridge.Tests
         [Fact]
         public void Wired_customer_collection_waits_for_the_register_and_needs_it_connected()
         {
-            Bridge.Device(0);
+            Bridge.Device(0, paySeconds: 3);
             string basketID = Bridge.NewRef();
 
-            JObject done = Bridge.Post("api/caritahsilat",
+            var collection = Task.Run(() => Bridge.Post("api/caritahsilat",
                 "{\"basketID\":\"" + basketID + "\",\"customerInfo\":{\"name\":\"Ali\",\"taxID\":\"11111111111\"}," +
-                "\"paymentItems\":[{\"type\":1,\"description\":\"NAKIT\",\"amount\":5000}]}", 200);
+                "\"paymentItems\":[{\"type\":1,\"description\":\"NAKIT\",\"amount\":5000}]}", 200));
 
+            // Health and sale status answer while the collection waits for the register.
+            Bridge.Until(() => (string)Bridge.Get("api/satisdurum?ref=" + basketID)["message"] == "WAITING");
+            Bridge.Get("health");
+            Assert.False(collection.IsCompleted);
+
+            JObject done = collection.Result;
             Assert.Equal("ok", (string)done["status"]);
             Assert.Equal(basketID, (string)done["basketID"]);
             Assert.Equal(0, (int)done["okc_status"]);
+
+            Assert.Equal("Cari tahsilat verisi okunamadı.", (string)Bridge.Post("api/caritahsilat", "", 400)["message"]);
+            Assert.Equal("error", (string)Bridge.Post("api/caritahsilat", "{\"basketID\":", 500)["status"]);
 
             Bridge.Device(null);
             JObject refused = Bridge.Post("api/caritahsilat", "{\"basketID\":\"" + Bridge.NewRef() + "\"}", 500);
@@ -125,8 +137,12 @@ namespace Renrelix.OKC.Bridge.Tests
             JObject second = Bridge.Post("api/satis", sale.Replace(refNo, Bridge.NewRef()), 500);
             Assert.Contains("zaten atanmış bir sepet", (string)second["error"]);
 
-            Bridge.Device(0, onSaleScreen: true);
-            Assert.True((bool)Bridge.FinalResult(refNo)["success"]);
+            // The customer pays for three seconds once the register takes the basket; it is not sent again meanwhile.
+            Bridge.Device(0, onSaleScreen: true, paySeconds: 3);
+            JObject receipt = Bridge.FinalResult(refNo);
+            Assert.True((bool)receipt["success"]);
+            Thread.Sleep(4000);
+            Assert.Equal((string)receipt["rawJson"], (string)Bridge.Get("api/satisdurum?ref=" + refNo)["rawJson"]);
         }
 
         [Fact]

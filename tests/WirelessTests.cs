@@ -80,6 +80,12 @@ namespace Renrelix.OKC.Bridge.Tests
                                      "\"bridgeSettings\":" + JsonConvert.SerializeObject(Bridge.Settings()) + "}", 200);
             Assert.Equal(9, (int)Receipt(treat)["paymentItems"].Single()["type"]);
 
+            string card = Bridge.NewRef();
+            Bridge.Post("api/satis", Sale(card, "\"odemeTuru\":\"Kart\""), 200);
+            JToken line = Receipt(card)["paymentItems"].Single();
+            Assert.Equal(3, (int)line["type"]);
+            Assert.Equal(10000, (int)line["amount"]);
+
             string refund = Bridge.NewRef();
             Bridge.Post("api/satis", Sale(refund, "\"odemeTuru\":\"IADE\",\"nakitTutar\":100"), 200);
             Assert.Equal("return receipt printed", (string)Bridge.FinalResult(refund)["message"]);

@@ -15,6 +15,7 @@ namespace Renrelix.OKC.Bridge.Server
     {
         private HttpListener listener;
         private bool running = false;
+        private readonly object cihazLock = new object();
 
         public OkcHttpServer(string url)
         {
@@ -40,7 +41,45 @@ namespace Renrelix.OKC.Bridge.Server
                 try
                 {
                     HttpListenerContext context = listener.GetContext();
-                    Process(context);
+
+                    // Each request runs on a pool thread, so a sale or collection waiting for its
+                    // result does not hold up health and sale-status calls; the requests that
+                    // reach the device or the cloud still go one at a time.
+                    ThreadPool.QueueUserWorkItem(_ =>
+                    {
+                        string istekYolu = context.Request.Url.AbsolutePath.ToLower();
+                        bool cihazIstegi = istekYolu == "/api/satis" || istekYolu == "/api/caritahsilat";
+
+                        if (cihazIstegi)
+                            Monitor.Enter(cihazLock);
+
+                        try
+                        {
+                            Process(context);
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine("Hata: " + ex.Message);
+
+                            // The answer may already be on its way; then only the log keeps the error.
+                            try
+                            {
+                                WriteJson(context, 500, JsonConvert.SerializeObject(new
+                                {
+                                    status = "error",
+                                    message = ex.Message
+                                }));
+                            }
+                            catch
+                            {
+                            }
+                        }
+                        finally
+                        {
+                            if (cihazIstegi)
+                                Monitor.Exit(cihazLock);
+                        }
+                    });
                 }
                 catch (Exception ex)
                 {
@@ -468,13 +507,13 @@ namespace Renrelix.OKC.Bridge.Server
                                         Console.WriteLine("CancelCurrentReceipt300TR sonucu: " + cancelResult);
                                     }
 
-                                    WriteJson(context, 200, JsonConvert.SerializeObject(new
+                                    WriteJson(context, 500, JsonConvert.SerializeObject(new
                                     {
                                         message = "payment_failed",
                                         cancelResult = cancelResult,
                                         basketID = basket.basketID,
                                         completed = false,
-                                        success = true,
+                                        success = false,
                                         status = TokenBridgeService.LastPaymentStatus,
                                         paymentMessage = TokenBridgeService.LastPaymentMessage
                                     }));
@@ -686,6 +725,16 @@ namespace Renrelix.OKC.Bridge.Server
                     }
 
                     CariTahsilatRequest cariReq = JsonConvert.DeserializeObject<CariTahsilatRequest>(body);
+
+                    if (cariReq == null)
+                    {
+                        WriteJson(context, 400, JsonConvert.SerializeObject(new
+                        {
+                            status = "error",
+                            message = "Cari tahsilat verisi okunamadı."
+                        }));
+                        return;
+                    }
 
                     TokenBridgeService.EnsureInitialized(cariReq.bridgeSettings);
 

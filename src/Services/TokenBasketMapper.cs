@@ -515,12 +515,11 @@ namespace Renrelix.OKC.Bridge.Services
         }
 
         /// <summary>
-        /// Unlike MapPaymentType, this does not flatten Turkish letters first, so KART with dotless
-        /// or dotted variants may only match through the default, which is card anyway.
+        /// Like MapPaymentType, this flattens Turkish letters first, so NAKİT is described as NAKIT.
         /// </summary>
         private static string MapPaymentDescription(string odemeTuru)
         {
-            var value = (odemeTuru ?? "").Trim().ToUpperInvariant();
+            var value = TokenMetniTemizle(odemeTuru ?? "").Trim().ToUpperInvariant();
 
             switch (value)
             {

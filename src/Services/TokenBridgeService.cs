@@ -720,6 +720,11 @@ namespace Renrelix.OKC.Bridge.Services
                         LastBasketReady = status == 0;
                     }
 
+                    // An accepted basket is being paid on the device, so retry stops here; a later
+                    // type 9 starts it again.
+                    if (status == 0)
+                        StopWiredPendingRetry();
+
                     Console.WriteLine("300TR BASKET CEVAP / TYPE 1 => " +
                         "status=" + status +
                         " message=" + message);
@@ -848,7 +853,7 @@ namespace Renrelix.OKC.Bridge.Services
                     Console.WriteLine("TYPE 9 GELDI ANCAK ESLESECEK BEKLEYEN SATIS YOK.");
                 }
 
-                // Retry işlemi bekleyen sepet varsa sürekli dener.
+                // Retry, bekleyen sepet cihazca kabul edilene kadar dener.
                 StartWiredPendingRetry();
             }
 

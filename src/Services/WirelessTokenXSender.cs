@@ -127,12 +127,13 @@ namespace Renrelix.OKC.Bridge.Services
                 bool odemeSecilmemis = sale.odemeTipiSecilmedi;
 
                 // When no payment type was chosen there is no change and no balance check, and the
-                // paymentItems section is left out of the basket further down.
+                // paymentItems section is left out of the basket further down. When every split
+                // amount is zero there is no check either: the whole total goes out as one item.
                 decimal paraUstu = odemeSecilmemis
                     ? 0
                     : alinanToplam - satisToplami;
 
-                if (!odemeSecilmemis)
+                if (!odemeSecilmemis && alinanToplam != 0)
                 {
                     if (paraUstu < 0)
                     {
@@ -194,7 +195,7 @@ namespace Renrelix.OKC.Bridge.Services
                 // After change is taken out of cash, the amounts sent to the device must add up to
                 // the sale total within 0.001. This keeps the paymentItems below in step with the
                 // items total.
-                if (!odemeSecilmemis)
+                if (!odemeSecilmemis && alinanToplam != 0)
                 {
                     if (Math.Abs(okcToplamOdeme - satisToplami) > 0.001m)
                     {
@@ -1287,7 +1288,10 @@ $@"
 
             return value
                 .Replace("\\", "\\\\")
-                .Replace("\"", "\\\"");
+                .Replace("\"", "\\\"")
+                .Replace("\r", "\\r")
+                .Replace("\n", "\\n")
+                .Replace("\t", "\\t");
         }
         /// <summary>
         /// Turns lira into kurus, with halves rounded away from zero. For example 12.345 gives 1235

@@ -111,7 +111,8 @@ namespace IntegrationHub
                 if (Paid(payments) < total)
                     payments.Add(new JObject { ["type"] = 1, ["description"] = "NAKIT", ["amount"] = total - Paid(payments) });
 
-                PrintReceipt(basketID, payments);
+                // The customer pays at an X30TR for the device file's paySeconds before it prints.
+                PrintReceipt(basketID, payments, 100 + 1000 * (device.Value<int?>("paySeconds") ?? 0));
             }
 
             return 1;
@@ -180,7 +181,7 @@ namespace IntegrationHub
             return device == null ? -1 : device.Value<int>("deviceIndex");
         }
 
-        private void PrintReceipt(string basketID, List<JObject> payments)
+        private void PrintReceipt(string basketID, List<JObject> payments, int delay = 100)
         {
             receiptNo++;
 
@@ -192,7 +193,7 @@ namespace IntegrationHub
                 ["receiptNo"] = receiptNo,
                 ["zNo"] = 1,
                 ["paymentItems"] = new JArray(payments)
-            });
+            }, delay);
         }
 
         private static int Paid(List<JObject> payments)
@@ -201,7 +202,7 @@ namespace IntegrationHub
         }
 
         // Callbacks come in order on another thread, as they do from the register's port.
-        private void Callback(int type, JObject value)
+        private void Callback(int type, JObject value, int delay = 100)
         {
             string text = value.ToString(Formatting.None);
 
@@ -209,7 +210,7 @@ namespace IntegrationHub
             {
                 callbacks = callbacks.ContinueWith(_ =>
                 {
-                    Thread.Sleep(100);
+                    Thread.Sleep(delay);
                     serialInCallback?.Invoke(type, text);
                 });
             }
