@@ -230,11 +230,11 @@ namespace Renrelix.OKC.Bridge.Server
 
                     try
                     {
-                        bool isWireless = TokenBridgeService.IsConnected &&
-                                          TokenBridgeService.ActiveDeviceIndex >= 0 &&
-                                          !string.IsNullOrWhiteSpace(TokenBridgeService.FiscalId);
+                        bool isWired = TokenBridgeService.IsConnected &&
+                                       TokenBridgeService.ActiveDeviceIndex >= 0 &&
+                                       !string.IsNullOrWhiteSpace(TokenBridgeService.FiscalId);
 
-                        if (!isWireless)
+                        if (!isWired)
                         {
                             IOkcSaleSender sender = new WirelessTokenXSender();
 
@@ -430,9 +430,9 @@ namespace Renrelix.OKC.Bridge.Server
                             {
                                 TokenBridgeService.ResetPaymentReady();
 
-                                decimal cashAmount = payment.amount / 100m;
+                                decimal paymentAmount = payment.amount / 100m;
 
-                                int paymentResult = TokenBridgeService.SendPayment(cashAmount, payment.type);
+                                int paymentResult = TokenBridgeService.SendPayment(paymentAmount, payment.type);
 
                                 Console.WriteLine("SendPayment sonucu: " + paymentResult);
 

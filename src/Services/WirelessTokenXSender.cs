@@ -84,7 +84,7 @@ namespace Renrelix.OKC.Bridge.Services
 
                 // A positive DocumentType in the settings always wins. Otherwise an invoiced sale
                 // gets 9005 and any other sale gets 0.
-                int _documentType = settings.DocumentType > 0
+                int documentType = settings.DocumentType > 0
                                     ? settings.DocumentType
                                     : (sale.faturalimi
                                         ? 9005
@@ -420,7 +420,7 @@ $@"
 {{
   ""basketID"": ""{basketID}"",
   ""createInvoice"": {createInvoice},
-  ""documentType"": {_documentType},
+  ""documentType"": {documentType},
   ""isWayBill"": false,
   ""isVoid"": {(iadeFisi ? "true" : "false")},
   ""note"": ""{EscapeJson(wirelessNote)}"",
