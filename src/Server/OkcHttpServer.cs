@@ -358,9 +358,6 @@ namespace Renrelix.OKC.Bridge.Server
                         bool hasCard = basket.paymentItems != null &&
                                        basket.paymentItems.Any(x => x.type == 3);
 
-                        bool hasCash = basket.paymentItems != null &&
-                                       basket.paymentItems.Any(x => x.type == 1);
-
                         bool is300TRWithCardCash =
                             TokenBridgeService.ActiveDeviceIndex == 1 &&
                             hasCard;
@@ -370,8 +367,6 @@ namespace Renrelix.OKC.Bridge.Server
                         if (is300TRWithCardCash)
                         {
                             Console.WriteLine("300TR PARCALI ODEME MODU AKTIF");
-
-                            var originalPaymentItems = basket.paymentItems;
 
                             var yemekItems = basket.paymentItems
                                 .Where(x => x.type == 17)
@@ -533,7 +528,6 @@ namespace Renrelix.OKC.Bridge.Server
                             // 🔒 Sepet gönderilmeden önce lokal lock oluştur
                             if (!wiredLockCreated)
                             {
-                                string existingBasket = TokenBridgeService.GetWiredPendingBasketId();
                                 throw new Exception(
                                     "Bu terminale zaten atanmış bir sepet bulunmaktadır.\r\n\r\n" +
                                     "Lütfen cihazdaki işlemi tamamlayın veya iptal edin."

@@ -638,7 +638,7 @@ $@"
                     TokenBridgeService.WirelessSections.Select(
                         x => "Kısım " + x.sectionNo +
                              "=%" +
-                             ((decimal)x.taxPercent / 100m).ToString("0.##")
+                             (x.taxPercent / 100m).ToString("0.##")
                     )
                 );
 
