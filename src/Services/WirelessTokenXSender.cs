@@ -394,7 +394,7 @@ $@"
 
 
 
-                // A return receipt is flagged only by "IADE" appearing somewhat in odemeTuru,
+                // A return receipt is flagged only by "IADE" appearing anywhere in odemeTuru,
                 // compared without regard to case; the flag goes out as isVoid.
                 bool iadeFisi = !string.IsNullOrWhiteSpace(sale.odemeTuru) &&
                 sale.odemeTuru.ToUpperInvariant().Contains("IADE");
