@@ -360,8 +360,8 @@ $@"
                 foreach (var item in sale.urunler)
                 {
                     decimal kdv = item.kdvOrani;
-                    // The rate is given as a fraction. For example 0.20 becomes taxPercent 2000
-                    // and 0.01 becomes 100. Convert.ToInt32 rounds to the nearest integer, with
+                    // The rate is given in percent. For example 20 becomes taxPercent 2000 and 1
+                    // becomes 100. Convert.ToInt32 rounds to the nearest integer, with
                     // ties going to even.
                     int taxPercent = Convert.ToInt32(kdv * 100m);
 
@@ -611,8 +611,8 @@ $@"
         /// </summary>
         private int GetSectionNoByKdv(decimal kdvOrani)
         {
-            // Turns the fractional rate into hundredths of a percent, with halves rounded away
-            // from zero. For example 0.10 gives 1000, the unit the device sections use for
+            // Turns the percent rate into hundredths of a percent, with halves rounded away
+            // from zero. For example 10 gives 1000, the unit the device sections use for
             // taxPercent.
             int taxPercent = Convert.ToInt32(
                 Math.Round(kdvOrani * 100m, MidpointRounding.AwayFromZero)
